@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -215,6 +216,29 @@ public partial class MainWindow : Window
         public string url { get; set; } = "";
         public string sha256 { get; set; } = "";
         public long size { get; set; }
+    }
+
+    // client-download.json: the full client ZIP and what it must match.
+    private sealed class FullClientInfo
+    {
+        [JsonPropertyName("url")] public string Url { get; set; } = "";
+        [JsonPropertyName("size")] public long Size { get; set; }
+        [JsonPropertyName("sha256")] public string Sha256 { get; set; } = "";
+    }
+
+    // manifest.json: the patch files of the client; a missing list means nothing to update.
+    private sealed class UpdateManifest
+    {
+        [JsonPropertyName("files")] public List<ManifestFileItem>? Files { get; set; }
+    }
+
+    // Path is relative to the client folder; an empty Url means the site root + "/" + Path.
+    private sealed class ManifestFileItem
+    {
+        [JsonPropertyName("path")] public string Path { get; set; } = "";
+        [JsonPropertyName("url")] public string Url { get; set; } = "";
+        [JsonPropertyName("size")] public long Size { get; set; }
+        [JsonPropertyName("sha256")] public string Sha256 { get; set; } = "";
     }
 
     /// <summary>
