@@ -70,8 +70,9 @@ public partial class MainWindow : Window
             if (payload.Length > 16 * 1024) throw new InvalidDataException("Манифест слишком большой.");
             LauncherRelease release = JsonSerializer.Deserialize<LauncherRelease>(payload)
                 ?? throw new InvalidDataException("Пустой манифест.");
-            if (!Version.TryParse(release.version, out var remote)) throw new InvalidDataException("Неверная версия.");
-            if (remote <= Version.Parse(LauncherVersion))
+            if (!Version.TryParse(release.version, out _)) throw new InvalidDataException("Неверная версия.");
+            // Compared as four parts, so "0.4.0.0" on the site equals this "0.4.0".
+            if (!IsNewerLauncherVersion(release.version))
             {
                 FooterRightText.Text = "Лаунчер " + LauncherVersion + " актуален";
                 return;
@@ -319,14 +320,16 @@ public partial class MainWindow : Window
                 "Полный клиент успешно скачан:\n\n" + destinationPath + "\n\nРаспакуйте ZIP-архив, затем нажмите «Выбрать Wow.exe».",
                 "Загрузка завершена", MessageBoxButton.OK, MessageBoxImage.Information);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (updateCts.IsCancellationRequested)
         {
             LaunchStatus.Text = "Загрузка полного клиента отменена.";
         }
         catch (Exception ex)
         {
-            LaunchStatus.Text = "Ошибка загрузки полного клиента: " + ex.Message;
-            MessageBox.Show(this, "Не удалось скачать полный клиент:\n" + ex.Message,
+            // Nobody cancelled updateCts, so a cancellation here is a header or read timeout.
+            string reason = ex is OperationCanceledException ? "сервер не отвечает, время ожидания истекло." : ex.Message;
+            LaunchStatus.Text = "Ошибка загрузки полного клиента: " + reason;
+            MessageBox.Show(this, "Не удалось скачать полный клиент:\n" + reason,
                 "Ошибка загрузки", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
@@ -583,7 +586,7 @@ public partial class MainWindow : Window
             ProgressPercentText.Text = "100%";
             PlayButton.IsEnabled = true;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (updateCts.IsCancellationRequested)
         {
             LaunchStatus.Text = "Обновление отменено.";
         }
