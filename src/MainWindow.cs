@@ -288,9 +288,7 @@ public partial class MainWindow : Window
             UpdateProgressBar.Value = 0;
             ProgressPercentText.Text = "";
 
-            // The null-forgiving operator is redundant here because Http is a static initialized
-            // field.
-            using var infoResponse = await Http!.GetAsync(FullClientInfoUrl, HttpCompletionOption.ResponseHeadersRead, updateCts.Token);
+            using var infoResponse = await Http.GetAsync(FullClientInfoUrl, HttpCompletionOption.ResponseHeadersRead, updateCts.Token);
             infoResponse.EnsureSuccessStatusCode();
             string infoPayload = await infoResponse.Content.ReadAsStringAsync(updateCts.Token);
             FullClientInfo? info = JsonSerializer.Deserialize<FullClientInfo>(infoPayload);
@@ -431,7 +429,7 @@ public partial class MainWindow : Window
     private static bool RegexSha256(string value)
     {
         return !string.IsNullOrWhiteSpace(value) &&
-               System.Text.RegularExpressions.Regex.IsMatch(value, "^[a-fA-F0-9]{64}$");
+               Regex.IsMatch(value, "^[a-fA-F0-9]{64}$");
     }
 
     /// <summary>
@@ -616,7 +614,7 @@ public partial class MainWindow : Window
         Directory.CreateDirectory(Path.GetDirectoryName(destinationPath)!);
         string tempPath = destinationPath + ".tmp";
 
-        using var response = await Http!.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
+        using var response = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
         response.EnsureSuccessStatusCode();
 
         long? totalBytes = response.Content.Headers.ContentLength;
@@ -626,7 +624,7 @@ public partial class MainWindow : Window
             byte[] buffer = new byte[81920];
             long totalRead = 0;
             int bytesRead;
-            var speedTimer = System.Diagnostics.Stopwatch.StartNew();
+            var speedTimer = Stopwatch.StartNew();
 
             while ((bytesRead = await contentStream.ReadAsync(buffer, 0, buffer.Length, ct)) > 0)
             {
@@ -654,7 +652,7 @@ public partial class MainWindow : Window
             }
             // The SHA-256 is required here even though the check phase treated it as optional, so
             // an entry without one always fails to download.
-            if (!System.Text.RegularExpressions.Regex.IsMatch(item.Sha256 ?? "", "^[a-fA-F0-9]{64}$"))
+            if (!Regex.IsMatch(item.Sha256 ?? "", "^[a-fA-F0-9]{64}$"))
                 throw new InvalidDataException("В манифесте отсутствует корректный SHA-256.");
 
             string actualHash = await Task.Run(() => ComputeSha256(tempPath), ct);
