@@ -122,16 +122,16 @@ public partial class MainWindow : Window
             // Redirects are disabled so the request cannot leave the host checked above.
             using var downloader = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
             downloader.Timeout = TimeSpan.FromMinutes(10);
-            using (var response2 = await downloader.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, timeout.Token))
+            using (var exeResponse = await downloader.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, timeout.Token))
             {
-                response2.EnsureSuccessStatusCode();
+                exeResponse.EnsureSuccessStatusCode();
                 // With redirects off, a 3xx passes EnsureSuccessStatusCode only if treated as
                 // success elsewhere; this rejects any status of 300 or more explicitly.
-                if ((int)response2.StatusCode >= 300) throw new IOException("Перенаправление EXE запрещено.");
-                long? length = response2.Content.Headers.ContentLength;
+                if ((int)exeResponse.StatusCode >= 300) throw new IOException("Перенаправление EXE запрещено.");
+                long? length = exeResponse.Content.Headers.ContentLength;
                 if (length.HasValue && length.Value != release.size)
                     throw new InvalidDataException("Размер HTTP-ответа не совпадает с релизом.");
-                using var input = await response2.Content.ReadAsStreamAsync(timeout.Token);
+                using var input = await exeResponse.Content.ReadAsStreamAsync(timeout.Token);
                 using var output = new FileStream(payloadPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, true);
                 byte[] buffer = new byte[81920];
                 long received = 0;
@@ -302,7 +302,7 @@ public partial class MainWindow : Window
             // oversized and corrupt downloads.
             if (info.Size <= 0)
                 throw new InvalidDataException("В client-download.json требуется положительный размер ZIP в байтах.");
-            if (!RegexSha256(info.Sha256))
+            if (!IsSha256Hex(info.Sha256))
                 throw new InvalidDataException("В client-download.json отсутствует корректный SHA-256 архива.");
 
             LaunchStatus.Text = "Скачивание полного клиента…";
@@ -426,7 +426,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// True only for exactly 64 hex characters, either case.
     /// </summary>
-    private static bool RegexSha256(string value)
+    private static bool IsSha256Hex(string value)
     {
         return !string.IsNullOrWhiteSpace(value) &&
                Regex.IsMatch(value, "^[a-fA-F0-9]{64}$");
