@@ -22,7 +22,6 @@ public partial class MainWindow : Window
     private const string LauncherVersion = "0.4.0";
     private const string LauncherInfoUrl = "https://www.emberfall.example/launcher/launcher-update.json";
     private const string FullClientInfoUrl = "https://www.emberfall.example/launcher/client-download.json";
-    private const string CurrentLauncherVersion = "0.4.0";
     private const string WebsiteUrl = "https://www.emberfall.example/";
     private const string VkUrl = "https://vk.ru/emberfallgame";
     private const string ManifestUrl = "https://www.emberfall.example/launcher/manifest.json";
@@ -456,7 +455,7 @@ public partial class MainWindow : Window
 
     private static bool IsNewerLauncherVersion(string? remoteVersion)
     {
-        Version current = NormalizeVersion(CurrentLauncherVersion);
+        Version current = NormalizeVersion(LauncherVersion);
         Version remote = NormalizeVersion(remoteVersion);
         return remote.CompareTo(current) > 0;
     }
